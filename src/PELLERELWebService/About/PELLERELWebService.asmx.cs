@@ -97,7 +97,7 @@ namespace SyteLio
 				};
             idConsulta = ExecuteSP_ReturnValue("FIDE_WS_CLIENT_REQUEST", queryParams);
             string FIDEWebPage = "";
-            string FIDEWebPagenew = "https://server1.score.example/score2.htm?tonnom=" + username + "&tonpasse=" + password + "&" + tipo_identificador.ToUpper() + "=" + identificador;
+            string FIDEWebPagenew = ConfigurationManager.AppSettings["score"] + "?tonnom=" + username + "&tonpasse=" + password + "&" + tipo_identificador.ToUpper() + "=" + identificador;
             
                 
                 using (WebClient wk = new WebClient())
