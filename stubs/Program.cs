@@ -234,12 +234,13 @@ namespace SyteLio.Stubs
             string[] cliente = Datos("clientes.txt").FirstOrDefault(c => c[1] == q["tonnom"]);
             string clave = q["CUIT"] != null ? "CUIT" : q["DNI"] != null ? "DNI" : null;
             string[] persona = Datos("padron.txt").FirstOrDefault(p => clave != null && p[clave == "CUIT" ? 2 : 3] == q[clave]);
+            bool autenticado = cliente != null && cliente[2] == q["tonpasse"];
             string error = cliente == null ? "Cliente desconocido"
-                : cliente[2] != q["tonpasse"] ? "Clave incorrecta"
+                : !autenticado ? "Clave incorrecta"
                 : clave == null ? "Falta CUIT o DNI"
                 : persona == null ? "Persona no encontrada en el padron" : null;
             int nro = 0;
-            if (cliente != null && cliente[2] == q["tonpasse"])
+            if (autenticado)
             {
                 lock (consultas)
                 {
