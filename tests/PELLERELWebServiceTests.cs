@@ -11,12 +11,12 @@ namespace SyteLio.Tests
     // Corren contra el servicio que levanta ./run.sh test (nginx + fastcgi-mono-server4 y los stand-ins de stubs/).
     public class PELLERELWebServiceTests
     {
-        static string Consulta(string metodo, string password, string tipo_identificador, string identificador)
+        static string Consulta(string metodo, string password, string tipo_identificador, string identificador, string username = "syteliodemo")
         {
             using (WebClient wc = new WebClient())
             {
                 NameValueCollection form = new NameValueCollection {
-                    { "username", "syteliodemo" }, { "password", password },
+                    { "username", username }, { "password", password },
                     { "tipo_identificador", tipo_identificador }, { "identificador", identificador } };
                 return Encoding.UTF8.GetString(wc.UploadValues("http://localhost:8080/About/PELLERELWebService.asmx/" + metodo, form));
             }
@@ -34,6 +34,7 @@ namespace SyteLio.Tests
             Assert.Equal("PEREZ JUAN CARLOS", (string)fila.Element("razon_social"));
             Assert.Equal("850", (string)fila.Element("score"));
             Assert.Equal("V", (string)fila.Element("status"));
+            Assert.Equal("850", (string)PellerelWSData(Consulta("ConsultaCuit", "f1n&nc13r4", "cuit", "20123456786", "financiera")).Element("score"));
         }
 
         [Fact]

@@ -20,17 +20,17 @@ namespace SyteLio
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
     public class PELLERELWebService : System.Web.Services.WebService
     {
-        public static string comienzo;
-        public static string respuesta;
-        public static string nombre;
-        public static string cuit;
-        public static string dni;
-        public static string puntaje;
-        public static string bandera;
-        public static string detalle;
-        public static int id_cliente;
-        public static int nro_consulta_cliente;
-        public static int id_padron_Fide;
+        public string comienzo;
+        public string respuesta;
+        public string nombre;
+        public string cuit;
+        public string dni;
+        public string puntaje;
+        public string bandera;
+        public string detalle;
+        public int id_cliente;
+        public int nro_consulta_cliente;
+        public int id_padron_Fide;
         public static string[,] arrDetalle_pedidos = null;
 
         [WebMethod]
@@ -97,7 +97,7 @@ namespace SyteLio
 				};
             idConsulta = ExecuteSP_ReturnValue("FIDE_WS_CLIENT_REQUEST", queryParams);
             string FIDEWebPage = "";
-            string FIDEWebPagenew = ConfigurationManager.AppSettings["score"] + "?tonnom=" + username + "&tonpasse=" + password + "&" + tipo_identificador.ToUpper() + "=" + identificador;
+            string FIDEWebPagenew = ConfigurationManager.AppSettings["score"] + "?tonnom=" + HttpUtility.UrlEncode(username) + "&tonpasse=" + HttpUtility.UrlEncode(password) + "&" + HttpUtility.UrlEncode(tipo_identificador.ToUpper()) + "=" + HttpUtility.UrlEncode(identificador);
             
                 
                 using (WebClient wk = new WebClient())
