@@ -97,12 +97,12 @@ namespace SyteLio
 				};
             idConsulta = ExecuteSP_ReturnValue("FIDE_WS_CLIENT_REQUEST", queryParams);
             string FIDEWebPage = "";
-            string FIDEWebPagenew = ConfigurationManager.AppSettings["score"] + "?tonnom=" + HttpUtility.UrlEncode(username) + "&tonpasse=" + HttpUtility.UrlEncode(password) + "&" + HttpUtility.UrlEncode(tipo_identificador.ToUpper()) + "=" + HttpUtility.UrlEncode(identificador);
+            string FIDEWebPageUrl = ConfigurationManager.AppSettings["score"] + "?tonnom=" + HttpUtility.UrlEncode(username) + "&tonpasse=" + HttpUtility.UrlEncode(password) + "&" + HttpUtility.UrlEncode(tipo_identificador.ToUpper()) + "=" + HttpUtility.UrlEncode(identificador);
             
                 
                 using (WebClient wk = new WebClient())
                 {
-                    FIDEWebPage = wk.DownloadString(FIDEWebPagenew);
+                    FIDEWebPage = wk.DownloadString(FIDEWebPageUrl);
                 }
 
                 string[] word = FIDEWebPage.Split(';');
@@ -159,11 +159,11 @@ namespace SyteLio
 				};
                theDataset = VDO3SyncDataAccessSP("FIDE_WS_CLIENT_REQUEST_UPDATE", queryParamsUpdate, "PellerelWSData");
 
-                string[,] queryParams2 = {
+                string[,] queryParamsAnswer = {
 				   {"@id_consulta",			 idConsulta.ToString() }
 				};
             
-                theDataset = VDO3SyncDataAccessSP("FIDE_WS_CLIENT_ANSWER", queryParams2, "PellerelWSData");
+                theDataset = VDO3SyncDataAccessSP("FIDE_WS_CLIENT_ANSWER", queryParamsAnswer, "PellerelWSData");
             
             return theDataset;
         }
