@@ -36,20 +36,13 @@ namespace SyteLio
         [WebMethod]
         public DataSet ConsultaCuit(string username, string password, string tipo_identificador, string identificador)
         {
-            DataSet ds = null;
-            ds = FideScore(username, password, tipo_identificador, identificador);            
-            return ds;
+            return FideScore(username, password, tipo_identificador, identificador);
         }
 
         [WebMethod]
         public string ConsultaCuitXML(string username, string password, string tipo_identificador, string identificador)
         {
-            DataSet ds = null;
-            string miXML = null;
-            ds = FideScore(username, password, tipo_identificador, identificador);
-            miXML = ds.GetXml();
-            miXML = "<?xml version='1.0' encoding='ISO-8859-1'?>" + miXML;
-            return miXML;
+            return "<?xml version='1.0' encoding='ISO-8859-1'?>" + FideScore(username, password, tipo_identificador, identificador).GetXml();
         }
 
         #region Miembros privados de Aplicación
@@ -258,9 +251,7 @@ namespace SyteLio
             {
                 theCommand.Parameters.Add(new SqlParameter(strParams[i, 0], strParams[i, 1]));
             }
-            SqlDataReader MYDataReader = null;
-            MYDataReader = theCommand.ExecuteReader(CommandBehavior.CloseConnection);
-            return MYDataReader;
+            return theCommand.ExecuteReader(CommandBehavior.CloseConnection);
         }
 
         public void VDO3XML2File(string LogFilePath, string Texto)
